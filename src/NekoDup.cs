@@ -59,8 +59,8 @@ namespace NekoDup
             var idx = Enumerable.Range(0, g.Count);
             if (rule == KEEP_FOLDER && !string.IsNullOrEmpty(folder))
             {
-                // The trailing backslash keeps "D:\Photos" from matching "D:\Photos2\x".
-                var pref = folder.TrimEnd('\\') + "\\";
+                // The trailing separator keeps "D:\Photos" from matching "D:\Photos2\x".
+                var pref = folder.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                 var cand = idx.Where(i => g[i].Path.StartsWith(pref, StringComparison.OrdinalIgnoreCase))
                               .ToList();
                 if (cand.Count > 0)
