@@ -37,6 +37,10 @@ namespace NekoDup.Tests
                 r = Finder.Find(new[] { root }, 0, CancellationToken.None, t => { });
                 Assert.Equal("small1 small2", string.Join(" ", r.Last().Select(f => Path.GetFileName(f.Path)).OrderBy(n => n)));
                 Assert.Equal(4, r.Count);
+                // Cancelled once the first 64 KB are compared, files that were not read whole are not reported.
+                for (int i = 0; i < 50; i++) { var b = new byte[65537]; b[65536] = (byte)i; put(Path.Combine("late", i + ".bin"), b); }
+                var cts = new CancellationTokenSource();
+                Assert.Empty(Finder.Find(new[] { Path.Combine(root, "late") }, 0, cts.Token, t => cts.Cancel()));
             }
             finally { Directory.Delete(root, true); }
         }
