@@ -37,7 +37,8 @@ namespace NekoDup.Tests
                 r = Finder.Find(new[] { root }, 0, CancellationToken.None, t => { });
                 Assert.Equal("small1 small2", string.Join(" ", r.Last().Select(f => Path.GetFileName(f.Path)).OrderBy(n => n)));
                 Assert.Equal(4, r.Count);
-                // Cancelled once the first 64 KB are compared, files that were not read whole are not reported.
+                // The progress message after the 50th first-64-KB hash cancels the search, so none of these
+                // files is read whole, and none is reported.
                 for (int i = 0; i < 50; i++) { var b = new byte[65537]; b[65536] = (byte)i; put(Path.Combine("late", i + ".bin"), b); }
                 var cts = new CancellationTokenSource();
                 Assert.Empty(Finder.Find(new[] { Path.Combine(root, "late") }, 0, cts.Token, t => cts.Cancel()));
