@@ -285,7 +285,7 @@ class App : Form
         var row = new FlowLayoutPanel { Dock = DockStyle.Fill, Height = 36, WrapContents = false };
         top.SetColumnSpan(row, 2);
         top.Controls.Add(row, 0, 2);
-        rule.Items.AddRange(Logic.KEEP_NAMES); rule.SelectedIndex = 0;
+        rule.Items.AddRange(Logic.KEEP_NAMES); rule.SelectedIndex = Logic.KEEP_OLD;
         minSize.Items.AddRange(new object[] { "1KB 以上", "100KB 以上", "1MB 以上", "すべて" }); minSize.SelectedIndex = 0;
         row.Controls.AddRange(new Control[] { go, new Label { Text = "大きさ", AutoSize = true, Margin = new Padding(10, 8, 2, 0) }, minSize, new Label { Text = "残す物", AutoSize = true, Margin = new Padding(10, 8, 2, 0) }, rule, del });
         top.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
@@ -305,12 +305,12 @@ class App : Form
         go.Click += (s, e) => Search();
         rule.SelectedIndexChanged += (s, e) =>
         {
-            // Index 3 is the "keep inside a chosen folder" rule; cancelling the folder dialog
-            // reverts to rule 0 and returns, since that change raises this handler again and
+            // KEEP_FOLDER is the "keep inside a chosen folder" rule; cancelling the folder dialog
+            // reverts to KEEP_OLD and returns, since that change raises this handler again and
             // refills the list.
-            if (rule.SelectedIndex == 3)
+            if (rule.SelectedIndex == Logic.KEEP_FOLDER)
                 using (var d = new FolderBrowserDialog { Description = "このフォルダの中の物を残します" })
-                    if (d.ShowDialog(this) == DialogResult.OK) keepFolder = d.SelectedPath; else { rule.SelectedIndex = 0; return; }
+                    if (d.ShowDialog(this) == DialogResult.OK) keepFolder = d.SelectedPath; else { rule.SelectedIndex = Logic.KEEP_OLD; return; }
             Fill();
         };
         lv.ItemChecked += (s, e) => { if (filling) return; Guard(e.Item); Count(); };
