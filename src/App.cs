@@ -279,8 +279,8 @@ class App : Form
         top.Controls.Add(folders, 0, 1);
         var side = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
         var add = new Button { Text = "＋ フォルダ", Width = 110 };
-        var del2 = new Button { Text = "－ 外す", Width = 110 };
-        side.Controls.AddRange(new Control[] { add, del2 });
+        var remove = new Button { Text = "－ 外す", Width = 110 };
+        side.Controls.AddRange(new Control[] { add, remove });
         top.Controls.Add(side, 1, 1);
         var row = new FlowLayoutPanel { Dock = DockStyle.Fill, Height = 36, WrapContents = false };
         top.SetColumnSpan(row, 2);
@@ -298,7 +298,7 @@ class App : Form
         status.Text = "フォルダを入れて「探す」。同じ中身のファイルを見つけ、残す1つ以外にチェックを付けます（チェックした物だけごみ箱へ）";
         Controls.Add(lv); Controls.Add(top); Controls.Add(status);
         add.Click += (s, e) => { using (var d = new FolderBrowserDialog { Description = "探すフォルダ" }) if (d.ShowDialog(this) == DialogResult.OK) AddFolder(d.SelectedPath); };
-        del2.Click += (s, e) => { if (folders.SelectedIndex >= 0) folders.Items.RemoveAt(folders.SelectedIndex); };
+        remove.Click += (s, e) => { if (folders.SelectedIndex >= 0) folders.Items.RemoveAt(folders.SelectedIndex); };
         DragEnter += (s, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
         // A dropped file adds its containing folder instead.
         DragDrop += (s, e) => { foreach (var p in (string[])e.Data.GetData(DataFormats.FileDrop)) AddFolder(Directory.Exists(p) ? p : Path.GetDirectoryName(p)); };
