@@ -197,14 +197,14 @@ class App : Form
             Directory.CreateDirectory(Path.Combine(root, "写真"));
             Directory.CreateDirectory(Path.Combine(root, "写真", "バックアップ"));
             Directory.CreateDirectory(Path.Combine(root, "ダウンロード"));
-            var png = new byte[300000]; new Random(1).NextBytes(png);
+            var jpg = new byte[300000]; new Random(1).NextBytes(jpg);
             // Flipping the last byte gives a file of the same size that differs only at the end,
             // so grouping has to compare the full content, not only the size or a prefix.
-            var png2 = (byte[])png.Clone(); png2[299999] ^= 1;
-            File.WriteAllBytes(Path.Combine(root, "写真", "IMG_0001.jpg"), png);
-            File.WriteAllBytes(Path.Combine(root, "写真", "バックアップ", "IMG_0001.jpg"), png);
-            File.WriteAllBytes(Path.Combine(root, "ダウンロード", "IMG_0001 (1).jpg"), png);
-            File.WriteAllBytes(Path.Combine(root, "写真", "IMG_0002.jpg"), png2);
+            var jpg2 = (byte[])jpg.Clone(); jpg2[299999] ^= 1;
+            File.WriteAllBytes(Path.Combine(root, "写真", "IMG_0001.jpg"), jpg);
+            File.WriteAllBytes(Path.Combine(root, "写真", "バックアップ", "IMG_0001.jpg"), jpg);
+            File.WriteAllBytes(Path.Combine(root, "ダウンロード", "IMG_0001 (1).jpg"), jpg);
+            File.WriteAllBytes(Path.Combine(root, "写真", "IMG_0002.jpg"), jpg2);
             File.WriteAllText(Path.Combine(root, "ダウンロード", "請求書.pdf"), new string('x', 5000));
             File.WriteAllText(Path.Combine(root, "写真", "請求書のコピー.pdf"), new string('x', 5000));
             // Makes this copy the oldest, so the default keep rule should leave it unchecked.
