@@ -103,7 +103,8 @@ namespace NekoDup
                     if (stage1[0].Size > 64 * 1024)
                         foreach (var f in stage1)
                         {
-                            // A file left unread after a cancel gets an empty Hash, so its start alone never makes it a duplicate.
+                            // A file left unread after a cancel gets an empty Hash, so its start
+                            // alone never makes it a duplicate.
                             if (ct.IsCancellationRequested) { f.Hash = ""; continue; }
                             try { f.Hash = Hash(f.Path, long.MaxValue); }
                             catch { f.Hash = ""; }
